@@ -61,6 +61,7 @@ namespace Elnolin.IndexingManager
 			this.fileSystemWatcher = new Nero.MediaLibrary.FileSystemWatcher.AggregatingFileSystemWatcher( Dispatcher.CurrentDispatcher );
 			this.fileSystemWatcher.ItemsChanged += this.fileWatcher_ItemsChanged;
 			this.fileSystemWatcher.DrivesDisconnected += this.fileWatcher_DrivesDisconnected;
+			this.ntfsWatcher = new KwikFSWatcherClass();
 
 			MediaLibraries.LocalLibrary.IndexedFoldersChanged += this.libraryAdapter_IndexedFoldersChanged;
 			MediaLibraries.LocalLibrary.DeviceChanged += this.libraryAdapter_DeviceChanged;
