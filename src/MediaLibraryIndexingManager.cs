@@ -396,7 +396,11 @@ namespace Elnolin.IndexingManager
 									case WatcherChangeTypes.Changed:
 										{
 											this.StartTask( new UpdateFilesTask( this.LibraryAdapter, fileSystem, drive, groupByChanges.Select( item => new FileUpdateInfo( drive, new Uri( item.FullPath ) ) ), mediaLibrary.FileScannerSettings ) );
-											this.StartTask( new ThumbnailExtractionTask( this.LibraryAdapter, LocalFileSystem.Instance, drive, CommonSettings.Instance.LibraryChunkSize, CommonSettings.Instance.IsMulticoreSupport ) );
+											if( this.UseThumbnailStore )
+											{
+												this.StartTask( new ThumbnailExtractionTask( this.LibraryAdapter, LocalFileSystem.Instance, drive, CommonSettings.Instance.LibraryChunkSize, CommonSettings.Instance.IsMulticoreSupport ) );
+											}
+
 											FolderTagExtensions.StartTagParserTask( TagParserTaskType.Default );
 											this.StartPlaceAnalyzeTask();
 

@@ -172,11 +172,18 @@ namespace Nero.FileScannerLib
         }
 
         /// <summary>
-        /// The work, a step at each item; a plain task traces and completes.
+        /// The work, a step at each item. A plain task counts the entries it would go over, on the library thread,
+        /// traces and completes; so code on that thread that queued it subscribes to it before it completes.
         /// </summary>
         protected virtual IEnumerable Steps()
         {
-            System.Diagnostics.Trace.TraceInformation(this.GetType().Name + " ran");
+            int count = 0;
+            if (this.Adapter != null)
+            {
+                this.InLibrary(mediaLibrary => count = mediaLibrary.Entries.Count);
+            }
+
+            System.Diagnostics.Trace.TraceInformation(this.GetType().Name + " over " + count + " entries");
             yield break;
         }
 
@@ -531,9 +538,6 @@ namespace Nero.FileScannerLib
         }
     }
 
-    /// <summary>
-    /// Plain: reads how many entries there are to parse, on the library thread, and traces it.
-    /// </summary>
     public class TagParserTask : Task
     {
         public TagParserTask(LibraryAdapter adapter, TagParserTaskType type)
@@ -543,14 +547,6 @@ namespace Nero.FileScannerLib
         }
 
         public TagParserTaskType Type { get; private set; }
-
-        protected override IEnumerable Steps()
-        {
-            int count = 0;
-            this.InLibrary(mediaLibrary => count = mediaLibrary.Entries.Count);
-            System.Diagnostics.Trace.TraceInformation("tag parser " + this.Type + " over " + count + " entries");
-            yield break;
-        }
     }
 
     /// <summary>
