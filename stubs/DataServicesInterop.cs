@@ -145,7 +145,7 @@ namespace Nero.Framework.SmmBasics
 
         public string GetUri()
         {
-            return new Uri(this.Path).AbsoluteUri;
+            return new Uri(new Uri("file:///"), this.Path).AbsoluteUri;
         }
 
         private static NMDSTimeStamp ToTimeStamp(DateTime time)
