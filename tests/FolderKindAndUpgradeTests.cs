@@ -87,8 +87,13 @@ namespace Elnolin.IndexingManager.Tests
             using (var log = new Log())
             using (var gate = new Gate(task => task is ThumbnailExtractionTask))
             {
-                Manager.ResetThumbnailState();
-                Assert.True(ResumeFlagOnDisk());
+                using (var first = new Gate(task => task is LicenseHasChangedTask))
+                {
+                    Manager.ResetThumbnailState();
+                    first.Wait();
+                    Assert.True(ResumeFlagOnDisk());
+                }
+
                 gate.Wait();
                 Assert.False(marked());
                 Assert.Equal(new[] { "+LicenseHasChangedTask", "+ResetThumbnailStateTask", "+ThumbnailExtractionTask" }, log.Events.Where(item => item.StartsWith("+")));
