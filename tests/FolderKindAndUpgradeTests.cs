@@ -160,6 +160,7 @@ namespace Elnolin.IndexingManager.Tests
                 Assert.Empty(upgrade(new[] { UpgradeContent.TnUpgrade, UpgradeContent.MimeType }));
             }
 
+            Host.WaitIdle();
             using (var log = new Log())
             {
                 Manager.MediaLibraryUpgrade(null);

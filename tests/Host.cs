@@ -187,7 +187,14 @@ namespace Elnolin.IndexingManager.Tests
             Host.InLibrary(mediaLibrary =>
             {
                 mediaLibrary.IndexedFolders.ToList().ForEach(mediaLibrary.IndexedFolders.Remove);
-                mediaLibrary.IndexedFolders.SaveChanges(false);
+                mediaLibrary.IndexedFolders.SaveChanges(true);
+            });
+
+            // Lets the file watcher's last events, raised after its quiet period, come in.
+            Thread.Sleep(500);
+            Host.WaitIdle();
+            Host.InLibrary(mediaLibrary =>
+            {
                 mediaLibrary.Entries.Clear();
                 mediaLibrary.Entities.Configuration.Clear();
                 mediaLibrary.Entities.FolderMediaKinds.Clear();

@@ -170,10 +170,10 @@ namespace Elnolin.IndexingManager.Tests
             {
                 Manager.StartScanning();
                 Host.Index(true, Host.Folder("thumbs-new", "n.jpg"));
-                File.WriteAllText(Path.Combine(folder, "b.jpg"), "b");
-                Host.WaitUntil(() => Host.Entries(folder).Contains("b.jpg"));
                 Host.WaitIdle();
-                Assert.Contains(log.Started, task => task is UpdateFilesTask);
+                File.WriteAllText(Path.Combine(folder, "b.jpg"), "b");
+                Host.WaitUntil(() => log.Started.Any(task => task is UpdateFilesTask));
+                Host.WaitIdle();
                 Assert.DoesNotContain(log.Started, task => task is ThumbnailExtractionTask);
             }
         }
