@@ -377,49 +377,60 @@ namespace Nero.FileScannerLib
     }
 
     /// <summary>
-    /// Removes the entries at and below the given paths whose files are gone.
+    /// Changes the library's entries for each given file, a step at each.
     /// </summary>
-    public class DeleteEntriesTask : Task
+    public abstract class FileEntriesTask : Task
     {
         private readonly FileUpdateInfo[] files;
 
-        public DeleteEntriesTask(LibraryAdapter adapter, IFileSystem fileSystem, Drive drive, IEnumerable<FileUpdateInfo> files)
+        protected FileEntriesTask(LibraryAdapter adapter, IFileSystem fileSystem, IEnumerable<FileUpdateInfo> files)
             : base(adapter, fileSystem)
         {
             this.files = files.ToArray();
         }
 
+        protected abstract void Apply(MediaLibrary mediaLibrary, FileUpdateInfo file);
+
         protected override IEnumerable Steps()
         {
             foreach (var info in this.files)
             {
-                this.InLibrary(mediaLibrary => mediaLibrary.Remove(mediaLibrary.Entries
-                    .Where(entry => entry.Uri.LocalPath.IsInsideFolder(info.FileUri.LocalPath) && !this.FileSystem.FileExists(entry.Uri)).ToList()));
+                this.InLibrary(mediaLibrary => this.Apply(mediaLibrary, info));
                 yield return info;
             }
         }
     }
 
     /// <summary>
-    /// Moves the entries at and below each old path to the new one.
+    /// Removes the entries at and below the given paths whose files are gone.
     /// </summary>
-    public class RenameEntriesTask : Task
+    public class DeleteEntriesTask : FileEntriesTask
     {
-        private readonly FileUpdateInfo[] files;
-
-        public RenameEntriesTask(LibraryAdapter adapter, IFileSystem fileSystem, Drive drive, IEnumerable<FileUpdateInfo> files)
-            : base(adapter, fileSystem)
+        public DeleteEntriesTask(LibraryAdapter adapter, IFileSystem fileSystem, Drive drive, IEnumerable<FileUpdateInfo> files)
+            : base(adapter, fileSystem, files)
         {
-            this.files = files.ToArray();
         }
 
-        protected override IEnumerable Steps()
+        protected override void Apply(MediaLibrary mediaLibrary, FileUpdateInfo file)
         {
-            foreach (var info in this.files)
-            {
-                this.InLibrary(mediaLibrary => mediaLibrary.Move(info.OldFileUri.LocalPath, info.FileUri.LocalPath));
-                yield return info;
-            }
+            mediaLibrary.Remove(mediaLibrary.Entries
+                .Where(entry => entry.Uri.LocalPath.IsInsideFolder(file.FileUri.LocalPath) && !this.FileSystem.FileExists(entry.Uri)).ToList());
+        }
+    }
+
+    /// <summary>
+    /// Moves the entries at and below each old path to the new one.
+    /// </summary>
+    public class RenameEntriesTask : FileEntriesTask
+    {
+        public RenameEntriesTask(LibraryAdapter adapter, IFileSystem fileSystem, Drive drive, IEnumerable<FileUpdateInfo> files)
+            : base(adapter, fileSystem, files)
+        {
+        }
+
+        protected override void Apply(MediaLibrary mediaLibrary, FileUpdateInfo file)
+        {
+            mediaLibrary.Move(file.OldFileUri.LocalPath, file.FileUri.LocalPath);
         }
     }
 
