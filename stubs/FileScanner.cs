@@ -250,21 +250,16 @@ namespace Nero.FileScannerLib
 
     public class FileScannerSettings
     {
-        public FileScannerSettings()
+        private readonly string[] extensions =
         {
-            this.Extensions = new List<string>
-            {
-                ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tif", ".tiff",
-                ".mp4", ".avi", ".mov", ".mkv", ".wmv", ".mpg",
-                ".mp3", ".wav", ".wma", ".flac", ".m4a", ".ogg",
-            };
-        }
+            ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tif", ".tiff",
+            ".mp4", ".avi", ".mov", ".mkv", ".wmv", ".mpg",
+            ".mp3", ".wav", ".wma", ".flac", ".m4a", ".ogg",
+        };
 
-        public List<string> Extensions { get; private set; }
-
-        public bool Accepts(IFileInfo file)
+        internal bool Accepts(IFileInfo file)
         {
-            return !file.IsSystemOrHidden && this.Extensions.Contains(file.Extension, StringComparer.OrdinalIgnoreCase);
+            return !file.IsSystemOrHidden && this.extensions.Contains(file.Extension, StringComparer.OrdinalIgnoreCase);
         }
     }
 
@@ -551,13 +546,10 @@ namespace Nero.FileScannerLib
 
     public class TagParserTask : Task
     {
-        public TagParserTask(LibraryAdapter adapter, TagParserTaskType type)
+        public TagParserTask(LibraryAdapter adapter)
             : base(adapter)
         {
-            this.Type = type;
         }
-
-        public TagParserTaskType Type { get; private set; }
     }
 
     /// <summary>

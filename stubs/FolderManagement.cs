@@ -12,7 +12,7 @@ namespace Nero.Framework.MediaLibrary
     using Nero.MediaLibrary;
 
     /// <summary>
-    /// A drive: connected while its root folder exists.
+    /// A drive: connected while its root folder exists. Tests make drives of their own folders.
     /// </summary>
     public class Drive
     {
@@ -55,7 +55,7 @@ namespace Nero.Framework.MediaLibrary
         public static Task StartTagParserTask(TagParserTaskType type)
         {
             System.Diagnostics.Trace.TraceInformation("tag parser task queued: " + type);
-            var task = new TagParserTask(MediaLibraries.LocalLibrary, type);
+            var task = new TagParserTask(MediaLibraries.LocalLibrary);
             MediaLibraries.LocalLibrary.TaskScheduler.Add(task);
             return task;
         }
@@ -83,7 +83,7 @@ namespace Nero.Framework.MediaLibrary.FolderManagement
         private readonly HashSet<MediaKind> scannedMediaKinds = new HashSet<MediaKind> { MediaKind.Image, MediaKind.Video, MediaKind.Audio };
         private MediaKind[] savedMediaKinds;
 
-        public IndexedFolder(string folderPath, Drive drive)
+        internal IndexedFolder(string folderPath, Drive drive)
         {
             this.FolderPath = folderPath;
             this.Drive = drive;
@@ -107,7 +107,7 @@ namespace Nero.Framework.MediaLibrary.FolderManagement
         }
 
         /// <summary>
-        /// True while the scanned kinds differ from those last saved.
+        /// True while the scanned kinds differ from those last saved (also read by tests).
         /// </summary>
         public bool HasUnsavedChanges
         {

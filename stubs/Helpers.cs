@@ -140,7 +140,7 @@ namespace Nero.Framework.SmmBasics.Extensions
             {
                 return file.LastWriteTimeUtc;
             }
-            catch (IOException)
+            catch (Exception)
             {
                 return DateTime.MinValue;
             }
@@ -152,7 +152,7 @@ namespace Nero.Framework.SmmBasics.Extensions
             {
                 return file.CreationTimeUtc;
             }
-            catch (IOException)
+            catch (Exception)
             {
                 return DateTime.MinValue;
             }

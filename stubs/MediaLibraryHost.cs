@@ -261,10 +261,19 @@ namespace Nero.MediaLibrary
         /// </summary>
         public List<Drive> Drives { get; private set; }
 
+        /// <summary>
+        /// The library's files (read by the example and tests).
+        /// </summary>
         public List<FileEntry> Entries { get; private set; }
 
+        /// <summary>
+        /// The contents recorded as upgraded (read by tests).
+        /// </summary>
         public HashSet<UpgradeContent> UpgradedContents { get; private set; }
 
+        /// <summary>
+        /// The change indexes kept by AddToGmdsChangeIndexSetsCausedByMe (read by tests).
+        /// </summary>
         public List<long> ChangeIndexesCausedByMe { get; private set; }
 
         internal LibraryAdapter Adapter { get; private set; }
@@ -367,7 +376,7 @@ namespace Nero.MediaLibrary
     }
 
     /// <summary>
-    /// The library's tables: configuration rows and the media kinds the user set per folder.
+    /// The library's tables: configuration rows and the media kinds the user set per folder (tests fill them).
     /// </summary>
     public class LibraryEntities
     {

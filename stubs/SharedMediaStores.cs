@@ -21,6 +21,9 @@ namespace Nero.Framework.GlobalMetadataProvider
         public static ThumbnailStore GlobalThumbnailProvider { get; private set; }
     }
 
+    /// <summary>
+    /// The metadata store. Paths and Add are for the stand-in's scanning tasks and for tests.
+    /// </summary>
     public class MetadataStore
     {
         private readonly List<IMediaPath> paths = new List<IMediaPath>();
@@ -86,6 +89,9 @@ namespace Nero.Framework.GlobalMetadataProvider
         }
     }
 
+    /// <summary>
+    /// The thumbnail store. ObjectIds and Add are for the stand-in's extraction task and for tests.
+    /// </summary>
     public class ThumbnailStore
     {
         private readonly HashSet<string> objectIds = new HashSet<string>();
@@ -267,10 +273,6 @@ namespace Nero.Framework.SmmBasics
 
     public class ThumbnailProviderException : SmmException
     {
-        public ThumbnailProviderException(string message)
-            : base(message)
-        {
-        }
     }
 }
 
@@ -322,9 +324,5 @@ namespace ElnolinExceptions
 
     public class SmmException : Exception
     {
-        public SmmException(string message)
-            : base(message)
-        {
-        }
     }
 }
