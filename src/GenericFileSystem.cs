@@ -119,9 +119,10 @@ namespace Elnolin.IndexingManager
 
                 while (true)
                 {
-                    // If reading the next id throws, the loop goes on with an empty id; the
+                    // If reading the current id throws, the loop goes on with an empty id; the
                     // accessor lookup for that id then usually fails and the entry is skipped.
                     string entryId = string.Empty;
+                    bool hasMoved = false;
 
                     try
                     {
@@ -130,11 +131,19 @@ namespace Elnolin.IndexingManager
                             break;
                         }
 
+                        hasMoved = true;
                         entryId = directoryEnumerator.GetCurrent();
                     }
                     catch (Exception ex)
                     {
                         MHStackTrace.Instance.Trace(ex);
+
+                        // An enumerator that cannot move on (the device was removed, say) fails
+                        // again on every call, so the listing of this directory ends here.
+                        if (!hasMoved)
+                        {
+                            break;
+                        }
                     }
 
                     bool isDirectory = false;
@@ -231,6 +240,7 @@ namespace Elnolin.IndexingManager
                 if (item != null)
                 {
                     int attributes = item.GetAttributes();
+                    Marshal.ReleaseComObject(item);
                     return (attributes & DirectoryAttributeFlag) != 0;
                 }
             }
@@ -251,6 +261,7 @@ namespace Elnolin.IndexingManager
                 if (item != null)
                 {
                     int attributes = item.GetAttributes();
+                    Marshal.ReleaseComObject(item);
                     // Anything openable that does not carry the directory bit counts as a file.
                     return (attributes & DirectoryAttributeFlag) == 0;
                 }

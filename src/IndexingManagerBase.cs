@@ -111,52 +111,51 @@ namespace Elnolin.IndexingManager
             {
                 Dictionary<UpgradeContent, Task> localDict = new Dictionary<UpgradeContent,Task>();
 
-                if (upgradeContent.Contains(UpgradeContent.TnUpgrade))
-                {
-                    ThumbnailUpgradeTask tnTask = new ThumbnailUpgradeTask(this.LibraryAdapter);
-                    localDict.Add(UpgradeContent.TnUpgrade, tnTask);
-                    tnTask.Completed += ThumbnailUpgradeTask_TaskFinished;
-                    this.StartTask(tnTask);
-                }
-
-                if (upgradeContent.Contains(UpgradeContent.TagUpgrade))
-                {
-                    // The tag upgrade task is not passed to StartTask here, so it never enters
-                    // activeTasks and raises no StateChanged from this method.
-                    Task upgradeTask = FolderTagExtensions.StartTagParserTask(TagParserTaskType.RescanMediaLibrary);
-                    upgradeTask.Completed += TagUpgradeTask_TaskFinished;
-                    localDict.Add(UpgradeContent.TagUpgrade, upgradeTask);
-                }
-
-                if (upgradeContent.Contains(UpgradeContent.MimeType))
-                {
-                    MimeTypeUpgradeTask mimeTypeUpgradeTask = new MimeTypeUpgradeTask(LibraryAdapter);
-                    localDict.Add(UpgradeContent.MimeType, mimeTypeUpgradeTask);
-                    mimeTypeUpgradeTask.Completed += MimeTypeUpgradeTask_TaskFinished;
-                    StartTask(mimeTypeUpgradeTask);
-                }
-
-                if (upgradeContent.Contains(UpgradeContent.TimeSource))
-                {
-                    TimeSourceUpdateTask timeSourceUpgradeTask = new TimeSourceUpdateTask(LibraryAdapter);
-                    localDict.Add(UpgradeContent.TimeSource, timeSourceUpgradeTask);
-                    timeSourceUpgradeTask.Completed += TimeSourceUpdateTask_TaskFinished;
-                    StartTask(timeSourceUpgradeTask);
-                }
-                if (upgradeContent.Contains(UpgradeContent.GPSInfo))
-                {
-                    GPSInfoUpgradeTask tnTask = new GPSInfoUpgradeTask(LibraryAdapter);
-                    localDict.Add(UpgradeContent.GPSInfo, tnTask);
-                    tnTask.Completed += GPSInfoUpgradeTask_TaskFinished;
-                    this.StartTask(tnTask);
-                }
-
-                // The dictionary is published only after all tasks are started, so a task that
-                // completes before this point finds the field null or holding the previous batch,
-                // and its entry stays in the new dictionary.
+                // The batch is published and its tasks started under the lock, so a task that
+                // completes at once waits for the whole batch before it is removed from it.
                 lock (upgradeLocker)
                 {
                     upgradeContentDict = localDict;
+
+                    if (upgradeContent.Contains(UpgradeContent.TnUpgrade))
+                    {
+                        ThumbnailUpgradeTask tnTask = new ThumbnailUpgradeTask(this.LibraryAdapter);
+                        localDict.Add(UpgradeContent.TnUpgrade, tnTask);
+                        tnTask.Completed += ThumbnailUpgradeTask_TaskFinished;
+                        this.StartTask(tnTask);
+                    }
+
+                    if (upgradeContent.Contains(UpgradeContent.TagUpgrade))
+                    {
+                        // The tag upgrade task is not passed to StartTask here, so it never enters
+                        // activeTasks and raises no StateChanged from this method.
+                        Task upgradeTask = FolderTagExtensions.StartTagParserTask(TagParserTaskType.RescanMediaLibrary);
+                        upgradeTask.Completed += TagUpgradeTask_TaskFinished;
+                        localDict.Add(UpgradeContent.TagUpgrade, upgradeTask);
+                    }
+
+                    if (upgradeContent.Contains(UpgradeContent.MimeType))
+                    {
+                        MimeTypeUpgradeTask mimeTypeUpgradeTask = new MimeTypeUpgradeTask(LibraryAdapter);
+                        localDict.Add(UpgradeContent.MimeType, mimeTypeUpgradeTask);
+                        mimeTypeUpgradeTask.Completed += MimeTypeUpgradeTask_TaskFinished;
+                        StartTask(mimeTypeUpgradeTask);
+                    }
+
+                    if (upgradeContent.Contains(UpgradeContent.TimeSource))
+                    {
+                        TimeSourceUpdateTask timeSourceUpgradeTask = new TimeSourceUpdateTask(LibraryAdapter);
+                        localDict.Add(UpgradeContent.TimeSource, timeSourceUpgradeTask);
+                        timeSourceUpgradeTask.Completed += TimeSourceUpdateTask_TaskFinished;
+                        StartTask(timeSourceUpgradeTask);
+                    }
+                    if (upgradeContent.Contains(UpgradeContent.GPSInfo))
+                    {
+                        GPSInfoUpgradeTask tnTask = new GPSInfoUpgradeTask(LibraryAdapter);
+                        localDict.Add(UpgradeContent.GPSInfo, tnTask);
+                        tnTask.Completed += GPSInfoUpgradeTask_TaskFinished;
+                        this.StartTask(tnTask);
+                    }
                 }
             });
         }
@@ -196,6 +195,7 @@ namespace Elnolin.IndexingManager
                 this.LibraryAdapter.OnContentUpgraded(content);
             }
 
+            bool isFinished;
             lock (upgradeLocker)
             {
                 //if the upgradeContentDict is null, it means all ulgrade tasks have finished.
@@ -203,11 +203,13 @@ namespace Elnolin.IndexingManager
                 {
                     upgradeContentDict.Remove(content);
                 }
+
+                // Checked under the same lock as the removal, so of two tasks finishing together
+                // only the last sees an empty set and raises MediaLibraryUpgraded.
+                isFinished = this.IsMediaLibraryUpgradeTasksFinished;
             }
 
-            // Checked after the lock is released, so two tasks finishing together can both see an
-            // empty set and raise MediaLibraryUpgraded twice.
-            if (this.IsMediaLibraryUpgradeTasksFinished)
+            if (isFinished)
             {
                 OnMediaLibraryUpgraded();
             }

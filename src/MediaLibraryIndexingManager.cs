@@ -118,9 +118,14 @@ namespace Elnolin.IndexingManager
 					else
 					{
 						// Drive connection state is not yet known, so the scan is deferred until
-						// DriveStateUpdated fires and then queued on the library thread.
-						this.LibraryAdapter.DriveStateUpdated +=
-							( sender, e ) => this.LibraryAdapter.BeginInvoke( this.StartScanningInternal );
+						// DriveStateUpdated fires and then queued on the library thread, once.
+						EventHandler<EventArgs> driveStateUpdated = null;
+						driveStateUpdated = ( sender, e ) =>
+							{
+								this.LibraryAdapter.DriveStateUpdated -= driveStateUpdated;
+								this.LibraryAdapter.BeginInvoke( this.StartScanningInternal );
+							};
+						this.LibraryAdapter.DriveStateUpdated += driveStateUpdated;
 					}
 				} );
 		}

@@ -66,12 +66,18 @@ namespace Elnolin.IndexingManager
                         {
                             // protectedFolders is read here on a pool thread while
                             // ReportDeletedFolder and ReportNewFolder may change it on another
-                            // thread.
+                            // thread, so it is copied under its lock.
+                            string[] folders;
+                            lock (this.protectedFolders)
+                            {
+                                folders = this.protectedFolders.ToArray();
+                            }
+
                             var paths = new List<IMediaPath>();
                             foreach (var uri in fileUris)
                             {
                                 // Exclude folders which we can't catch with the FSW yet, but will receive a deleted event (dsp #1944).
-                                if (uri.IsFile && this.protectedFolders.Any(folder => uri.LocalPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase)))
+                                if (uri.IsFile && folders.Any(folder => uri.LocalPath.IsInsideFolder(folder)))
                                 {
                                     continue;
                                 }
@@ -99,18 +105,18 @@ namespace Elnolin.IndexingManager
 
                                 var objectIds = paths.GetObjectIds();
 
-                                // The try wraps the whole loop, so the first thumbnail failure
-                                // skips deleting the remaining thumbnails.
-                                try
+                                // The try is inside the loop, so one thumbnail failure does not
+                                // skip deleting the remaining thumbnails.
+                                foreach (var objectId in objectIds)
                                 {
-                                    foreach (var objectId in objectIds)
+                                    try
                                     {
                                         GlobalStreamThumbnailProvider.Delete(objectId);
                                     }
-                                }
-                                catch (Nero.Framework.SmmBasics.ThumbnailProviderException ex)
-                                {
-                                    MediaLibraries.ProcessSmmException(ex);
+                                    catch (Nero.Framework.SmmBasics.ThumbnailProviderException ex)
+                                    {
+                                        MediaLibraries.ProcessSmmException(ex);
+                                    }
                                 }
                             }
                         });
@@ -133,7 +139,11 @@ namespace Elnolin.IndexingManager
             if (System.IO.Directory.Exists(folder.FolderPath) || folder.Drive.IsConnected == false)
             {
                 // Yes, seriously - sometimes FSW does not list deleted folders.
-                this.protectedFolders.Add(folder.FolderPath);
+                lock (this.protectedFolders)
+                {
+                    this.protectedFolders.Add(folder.FolderPath);
+                }
+
                 return;
             }
 
@@ -159,13 +169,15 @@ namespace Elnolin.IndexingManager
         /// <param name="folder">Folder that was added</param>
         public void ReportNewFolder(IndexedFolder folder)
         {
-            // Uses an ordinal, case-sensitive prefix match, while the delete filter matches
-            // case-insensitively, so a differently cased re-add leaves the protection in place.
-            // ToArray avoids changing the set while enumerating it.
-            foreach (var path in this.protectedFolders.Where(path => path.StartsWith(folder.FolderPath, StringComparison.Ordinal))
-                        .ToArray())
+            // Matches the folder and the paths below it the way the delete filter does, ignoring
+            // case. ToArray avoids changing the set while enumerating it.
+            lock (this.protectedFolders)
             {
-                this.protectedFolders.Remove(path);
+                foreach (var path in this.protectedFolders.Where(path => path.IsInsideFolder(folder.FolderPath))
+                            .ToArray())
+                {
+                    this.protectedFolders.Remove(path);
+                }
             }
         }
 
@@ -194,8 +206,12 @@ namespace Elnolin.IndexingManager
                     if (oldMediaPath.Matches(newMediaPath) == false)
                     {
                         // false stops ReportItemRenamed from posting each index; they are posted
-                        // together below in one dispatcher call.
-                        changeIndexes.Add(ReportItemRenamed(oldMediaPath, newMediaPath, false));
+                        // together below in one dispatcher call, all but the -1 of a failed rename.
+                        long changeIndex = ReportItemRenamed(oldMediaPath, newMediaPath, false);
+                        if (changeIndex != -1)
+                        {
+                            changeIndexes.Add(changeIndex);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -215,7 +231,7 @@ namespace Elnolin.IndexingManager
         internal static long ReportItemRenamed(IMediaPath oldMediaPath, IMediaPath newMediaPath, bool saveChangeIndex = true)
         {
             // -1 is returned when the rename fails with an SmmException or when the store reports
-            // no change; callers that collect the result may still receive -1.
+            // no change; callers that collect the result must leave -1 out.
             long changeIndex = -1;
 
             try

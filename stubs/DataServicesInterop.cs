@@ -119,7 +119,7 @@ namespace Nero.Framework.SmmBasics
 
         public INMCFStringEnumerator EnumChildrenIds(int flags)
         {
-            return new ChildEnumerator(Directory.GetFileSystemEntries(this.Path).Select(System.IO.Path.GetFileName).ToArray());
+            return new ChildEnumerator(this.Path, Directory.GetFileSystemEntries(this.Path).Select(System.IO.Path.GetFileName).ToArray());
         }
 
         public int GetAttributes()
@@ -155,8 +155,12 @@ namespace Nero.Framework.SmmBasics
         }
     }
 
+    /// <summary>
+    /// The names in a folder when it was opened; moving on fails once the folder is gone, as when a device is removed.
+    /// </summary>
     internal class ChildEnumerator : DiskComObject, INMCFStringEnumerator
     {
+        private readonly string path;
         private readonly string[] names;
         private int index = -1;
 
@@ -165,13 +169,19 @@ namespace Nero.Framework.SmmBasics
             ExtensibleClassFactory.RegisterObjectCreationCallback(unused => Marshal.GetIUnknownForObject(new object()));
         }
 
-        public ChildEnumerator(string[] names)
+        public ChildEnumerator(string path, string[] names)
         {
+            this.path = path;
             this.names = names;
         }
 
         public bool MoveNext()
         {
+            if (!Directory.Exists(this.path))
+            {
+                throw new DirectoryNotFoundException("The folder is gone: " + this.path);
+            }
+
             return ++this.index < this.names.Length;
         }
 

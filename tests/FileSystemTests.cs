@@ -66,6 +66,12 @@ namespace Elnolin.IndexingManager.Tests
             Assert.True(info.Exists);
             File.Delete(file.LocalPath);
             Assert.False(info.Exists);
+
+            var gone = Host.Folder("generic-gone", "sub/b.png");
+            var listing = fileSystem.GetDirectoriesRecursive(new Uri(gone)).GetEnumerator();
+            Assert.True(listing.MoveNext());
+            Directory.Delete(gone, true);
+            Assert.True(System.Threading.Tasks.Task.Run(() => { while (listing.MoveNext()) { } }).Wait(5000));
         }
     }
 }

@@ -154,11 +154,11 @@ namespace Elnolin.IndexingManager.Tests
 
             Assert.Equal(all, upgrade(all));
 
-            using (var gate = new Gate(task => task is ThumbnailUpgradeTask))
-            {
-                System.Threading.Tasks.Task.Run(() => { gate.Wait(); Host.InLibrary(mediaLibrary => { }); Manager.CancelMediaLibraryUpgrade(); gate.Dispose(); });
-                Assert.Empty(upgrade(new[] { UpgradeContent.TnUpgrade, UpgradeContent.MimeType }));
-            }
+            // Cancelled as each task starts, before the batch has queued them all.
+            EventHandler<IndexingStateChangeEventArgs> cancel = (sender, e) => Manager.CancelMediaLibraryUpgrade();
+            Manager.StateChanged += cancel;
+            Assert.Empty(upgrade(new[] { UpgradeContent.TnUpgrade, UpgradeContent.MimeType }));
+            Manager.StateChanged -= cancel;
 
             Host.WaitIdle();
             using (var log = new Log())
