@@ -38,7 +38,7 @@ namespace Elnolin.IndexingManager
     /// </summary>
     public abstract class IndexingManagerBase
     {
-        #region Evend declaration
+        #region Event declaration
 
         public event EventHandler<IndexingStateChangeEventArgs> StateChanged;
 
@@ -168,7 +168,7 @@ namespace Elnolin.IndexingManager
             Dictionary<UpgradeContent, Task> localDict = new Dictionary<UpgradeContent, Task>();
             lock (upgradeLocker)
             {
-                //if the upgradeContentDict is null, it means all ulgrade tasks have finished.
+                //if the upgradeContentDict is null, it means all upgrade tasks have finished.
                 if (upgradeContentDict != null && upgradeContentDict.Any())
                 {
                     // Copied under the lock so the aborts run outside it; completion handlers that
@@ -198,7 +198,7 @@ namespace Elnolin.IndexingManager
             bool isFinished;
             lock (upgradeLocker)
             {
-                //if the upgradeContentDict is null, it means all ulgrade tasks have finished.
+                //if the upgradeContentDict is null, it means all upgrade tasks have finished.
                 if (upgradeContentDict != null)
                 {
                     upgradeContentDict.Remove(content);
@@ -256,7 +256,7 @@ namespace Elnolin.IndexingManager
             {
                 lock (upgradeLocker)
                 {
-                    //if the upgradeContentDict is null or it is empty, it means that all upgrade tasks haved finished.
+                    //if the upgradeContentDict is null or it is empty, it means that all upgrade tasks have finished.
                     return upgradeContentDict == null || !upgradeContentDict.Any();
                 }
             }

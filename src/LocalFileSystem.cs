@@ -157,7 +157,7 @@ namespace Elnolin.IndexingManager {
             return System.IO.File.Exists(uri.LocalPath);
         }
 
-        static Environment.SpecialFolder[] specailFolders = new Environment.SpecialFolder[] {
+        static Environment.SpecialFolder[] specialFolders = new Environment.SpecialFolder[] {
           Environment.SpecialFolder.ApplicationData,
           Environment.SpecialFolder.CommonApplicationData,
           Environment.SpecialFolder.CommonProgramFiles,
@@ -178,7 +178,7 @@ namespace Elnolin.IndexingManager {
 
         private static IEnumerable<string> SystemFolders {
             get {
-                foreach (var sf in specailFolders) {
+                foreach (var sf in specialFolders) {
                     yield return Environment.GetFolderPath(sf);
                 }
 

@@ -244,9 +244,9 @@ namespace Elnolin.IndexingManager
 			var mediaLibrary = e.MediaLibrary;
 
 			// Superseded folders stop being indexed but are not reported as deleted.
-			foreach( var superseededFolder in e.Result.SupersededFolders )
+			foreach( var supersededFolder in e.Result.SupersededFolders )
 			{
-				this.StopIndexing( superseededFolder );
+				this.StopIndexing( supersededFolder );
 			}
 
 			foreach( var removedFolder in e.Result.RemovedFolders )
@@ -267,7 +267,7 @@ namespace Elnolin.IndexingManager
 					}
 				}
 
-				this.shardMediaManagementReporting.ReportDeletedFolder( removedFolder );
+				this.sharedMediaManagementReporting.ReportDeletedFolder( removedFolder );
 			}
 
 			if( e.Result.RemovedFolders.Any() )
@@ -292,7 +292,7 @@ namespace Elnolin.IndexingManager
 					}
 				}
 
-				this.shardMediaManagementReporting.ReportNewFolder( newFolder );
+				this.sharedMediaManagementReporting.ReportNewFolder( newFolder );
 				FolderTagExtensions.CheckAffectedFolderTag(newFolder.Drive, new Uri(newFolder.FolderPath));
 				this.StartTask( new FileScannerTask( this.LibraryAdapter, newFolder.Drive, new Uri( newFolder.FolderPath ), LocalFileSystem.Instance, mediaLibrary.FileScannerSettings ) );
 			}
@@ -503,37 +503,37 @@ namespace Elnolin.IndexingManager
 				// A copy taken before any SetMediaKindScanned call, so every comparison below uses
 				// the folder's original state.
 				var mediaKind = folder.ScannedMediaKinds.ToList();
-				var folderMedikaKind = Drive.GetFolderMediaKinds(mediaLibrary.Entities, folder.Drive, LibraryPathHelper.GetLocalFolderNamePart(folder.FolderPath));
+				var folderMediaKinds = Drive.GetFolderMediaKinds(mediaLibrary.Entities, folder.Drive, LibraryPathHelper.GetLocalFolderNamePart(folder.FolderPath));
 
 				var changed = false;
-				if (folderMedikaKind.Contains("picture") && !mediaKind.Contains(MediaKind.Image))
+				if (folderMediaKinds.Contains("picture") && !mediaKind.Contains(MediaKind.Image))
 				{
 					folder.SetMediaKindScanned(MediaKind.Image, true);
 					changed = true;
 				}
-				else if (!folderMedikaKind.Contains("picture") && mediaKind.Contains(MediaKind.Image))
+				else if (!folderMediaKinds.Contains("picture") && mediaKind.Contains(MediaKind.Image))
 				{
 					folder.SetMediaKindScanned(MediaKind.Image, false);
 					changed = true;
 				}
 
-				if (folderMedikaKind.Contains("video") && !mediaKind.Contains(MediaKind.Video))
+				if (folderMediaKinds.Contains("video") && !mediaKind.Contains(MediaKind.Video))
 				{
 					folder.SetMediaKindScanned(MediaKind.Video, true);
 					changed = true;
 				}
-				else if (!folderMedikaKind.Contains("video") && mediaKind.Contains(MediaKind.Video))
+				else if (!folderMediaKinds.Contains("video") && mediaKind.Contains(MediaKind.Video))
 				{
 					folder.SetMediaKindScanned(MediaKind.Video, false);
 					changed = true;
 				}
 
-				if (folderMedikaKind.Contains("music") && !mediaKind.Contains(MediaKind.Audio))
+				if (folderMediaKinds.Contains("music") && !mediaKind.Contains(MediaKind.Audio))
 				{
 					folder.SetMediaKindScanned(MediaKind.Audio, true);
 					changed = true;
 				}
-				else if (!folderMedikaKind.Contains("music") && mediaKind.Contains(MediaKind.Audio))
+				else if (!folderMediaKinds.Contains("music") && mediaKind.Contains(MediaKind.Audio))
 				{
 					folder.SetMediaKindScanned(MediaKind.Audio, false);
 					changed = true;
@@ -607,7 +607,7 @@ namespace Elnolin.IndexingManager
 
 		private void resetTask_Completed( object sender, TaskCompletedEventArgs e )
 		{
-			//this is the last finishied task
+			//this is the last finished task
 			if( Interlocked.Decrement( ref this.resetThumbnailTaskCounter ) == 0
 				&& !e.Task.IsAborted )
 			{
@@ -642,7 +642,7 @@ namespace Elnolin.IndexingManager
 		#region fields
 
 		private readonly Nero.MediaLibrary.FileSystemWatcher.AggregatingFileSystemWatcher fileSystemWatcher;
-		private readonly SmmUpdateReporting shardMediaManagementReporting = new SmmUpdateReporting(MediaLibraries.LocalLibrary);
+		private readonly SmmUpdateReporting sharedMediaManagementReporting = new SmmUpdateReporting(MediaLibraries.LocalLibrary);
 		private int synchronizeWithSmm;
 		private long resetThumbnailTaskCounter;
 		private KwikFileWatcherServiceLib.IKwikFSWatcher ntfsWatcher;
