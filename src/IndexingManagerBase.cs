@@ -151,10 +151,10 @@ namespace Elnolin.IndexingManager
                     }
                     if (upgradeContent.Contains(UpgradeContent.GPSInfo))
                     {
-                        GPSInfoUpgradeTask tnTask = new GPSInfoUpgradeTask(LibraryAdapter);
-                        localDict.Add(UpgradeContent.GPSInfo, tnTask);
-                        tnTask.Completed += GPSInfoUpgradeTask_TaskFinished;
-                        this.StartTask(tnTask);
+                        GPSInfoUpgradeTask gpsInfoUpgradeTask = new GPSInfoUpgradeTask(LibraryAdapter);
+                        localDict.Add(UpgradeContent.GPSInfo, gpsInfoUpgradeTask);
+                        gpsInfoUpgradeTask.Completed += GPSInfoUpgradeTask_TaskFinished;
+                        this.StartTask(gpsInfoUpgradeTask);
                     }
                 }
             });
@@ -320,18 +320,18 @@ namespace Elnolin.IndexingManager
                 throw new ArgumentNullException("task");
             }
 
-            System.Collections.ObjectModel.ReadOnlyCollection<Task> ReadOnlyTasks = null;
+            System.Collections.ObjectModel.ReadOnlyCollection<Task> readOnlyTasks = null;
 
             lock (activeTasks)
             {
                 activeTasks.Add(task);
-                ReadOnlyTasks = new System.Collections.ObjectModel.ReadOnlyCollection<Task>(activeTasks.ToArray());
+                readOnlyTasks = new System.Collections.ObjectModel.ReadOnlyCollection<Task>(activeTasks.ToArray());
             }
 
             EventHandler<IndexingStateChangeEventArgs> stateChanged = StateChanged;
             if (stateChanged != null)
             {
-                IndexingStateChangeEventArgs eventArgs = new IndexingStateChangeEventArgs(task, ReadOnlyTasks);
+                IndexingStateChangeEventArgs eventArgs = new IndexingStateChangeEventArgs(task, readOnlyTasks);
                 stateChanged(this, eventArgs);
             }
 
@@ -405,18 +405,18 @@ namespace Elnolin.IndexingManager
             Task task = e.Task;
             task.Completed -= Task_Completed;
 
-            System.Collections.ObjectModel.ReadOnlyCollection<Task> ReadOnlyTasks = null;
+            System.Collections.ObjectModel.ReadOnlyCollection<Task> readOnlyTasks = null;
 
             lock (activeTasks)
             {
                 activeTasks.Remove(task);
-                ReadOnlyTasks = new System.Collections.ObjectModel.ReadOnlyCollection<Task>(activeTasks.ToArray());
+                readOnlyTasks = new System.Collections.ObjectModel.ReadOnlyCollection<Task>(activeTasks.ToArray());
             }
 
             EventHandler<IndexingStateChangeEventArgs> stateChanged = StateChanged;
             if (stateChanged != null)
             {
-                IndexingStateChangeEventArgs eventArgs = new IndexingStateChangeEventArgs(task, ReadOnlyTasks);
+                IndexingStateChangeEventArgs eventArgs = new IndexingStateChangeEventArgs(task, readOnlyTasks);
                 stateChanged(this, eventArgs);
             }
 
