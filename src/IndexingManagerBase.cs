@@ -107,7 +107,7 @@ namespace Elnolin.IndexingManager
 
             // upgradeContent is enumerated again inside this delegate, so a lazy sequence is
             // evaluated after this method has returned.
-            this.LibraryAdapter.BeginInvoke((Action<MediaLibrary>)delegate(MediaLibrary mediaLibrary)
+            this.LibraryAdapter.BeginInvoke(delegate(MediaLibrary mediaLibrary)
             {
                 Dictionary<UpgradeContent, Task> localDict = new Dictionary<UpgradeContent,Task>();
 

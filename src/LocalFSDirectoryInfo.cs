@@ -27,7 +27,7 @@ namespace Elnolin.IndexingManager {
         public IEnumerable<IFileInfo> GetFiles() {
             try {
                 return this.directoryInfo.GetFiles()
-                    .Select(file => (IFileInfo)new LocalFSFileInfo(file));
+                    .Select(file => new LocalFSFileInfo(file));
             } catch (Exception ex) {
                 MHStackTrace.Instance.Trace(ex);
             }
