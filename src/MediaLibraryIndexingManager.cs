@@ -502,38 +502,38 @@ namespace Elnolin.IndexingManager
 			{
 				// A copy taken before any SetMediaKindScanned call, so every comparison below uses
 				// the folder's original state.
-				var mediaKind = folder.ScannedMediaKinds.ToList();
+				var scannedMediaKinds = folder.ScannedMediaKinds.ToList();
 				var folderMediaKinds = Drive.GetFolderMediaKinds(mediaLibrary.Entities, folder.Drive, LibraryPathHelper.GetLocalFolderNamePart(folder.FolderPath));
 
 				var changed = false;
-				if (folderMediaKinds.Contains("picture") && !mediaKind.Contains(MediaKind.Image))
+				if (folderMediaKinds.Contains("picture") && !scannedMediaKinds.Contains(MediaKind.Image))
 				{
 					folder.SetMediaKindScanned(MediaKind.Image, true);
 					changed = true;
 				}
-				else if (!folderMediaKinds.Contains("picture") && mediaKind.Contains(MediaKind.Image))
+				else if (!folderMediaKinds.Contains("picture") && scannedMediaKinds.Contains(MediaKind.Image))
 				{
 					folder.SetMediaKindScanned(MediaKind.Image, false);
 					changed = true;
 				}
 
-				if (folderMediaKinds.Contains("video") && !mediaKind.Contains(MediaKind.Video))
+				if (folderMediaKinds.Contains("video") && !scannedMediaKinds.Contains(MediaKind.Video))
 				{
 					folder.SetMediaKindScanned(MediaKind.Video, true);
 					changed = true;
 				}
-				else if (!folderMediaKinds.Contains("video") && mediaKind.Contains(MediaKind.Video))
+				else if (!folderMediaKinds.Contains("video") && scannedMediaKinds.Contains(MediaKind.Video))
 				{
 					folder.SetMediaKindScanned(MediaKind.Video, false);
 					changed = true;
 				}
 
-				if (folderMediaKinds.Contains("music") && !mediaKind.Contains(MediaKind.Audio))
+				if (folderMediaKinds.Contains("music") && !scannedMediaKinds.Contains(MediaKind.Audio))
 				{
 					folder.SetMediaKindScanned(MediaKind.Audio, true);
 					changed = true;
 				}
-				else if (!folderMediaKinds.Contains("music") && mediaKind.Contains(MediaKind.Audio))
+				else if (!folderMediaKinds.Contains("music") && scannedMediaKinds.Contains(MediaKind.Audio))
 				{
 					folder.SetMediaKindScanned(MediaKind.Audio, false);
 					changed = true;
